@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TransparentCaptureApp
+{
+    public partial class App : Application
+    {
+    }
+}
