@@ -149,11 +149,12 @@ namespace TransparentCaptureApp
         public Bitmap CaptureTextBoxArea()
         {
             // PointToScreen returns physical pixels, while ActualWidth and ActualHeight are in
-            // device-independent units. At a display scale other than 100% the copied area is a
-            // different size from the red frame.
+            // device-independent units, so the size is scaled by the display's DPI to cover the
+            // whole red frame at any display scale.
             Point point = captureArea.PointToScreen(new Point(0, 0));
-            int width = (int)captureArea.ActualWidth;
-            int height = (int)captureArea.ActualHeight;
+            DpiScale dpi = VisualTreeHelper.GetDpi(captureArea);
+            int width = (int)(captureArea.ActualWidth * dpi.DpiScaleX);
+            int height = (int)(captureArea.ActualHeight * dpi.DpiScaleY);
 
             Bitmap bitmap = new Bitmap(width, height);
             using (Graphics g = Graphics.FromImage(bitmap))
