@@ -80,6 +80,9 @@ namespace TransparentCaptureApp
             // box need the UI thread. Invoke blocks that pool thread until the capture finishes.
             Dispatcher.Invoke(() =>
             {
+                // A tick queued before Window_Closing stopped the timer would use the disposed
+                // bitmap and the closed window, so it is skipped.
+                if (!captureTimer.Enabled) return;
                 CaptureAndProcessScreen();
             });
         }
@@ -202,7 +205,7 @@ namespace TransparentCaptureApp
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             captureTimer?.Stop();
-            // Stopping the timer does not wait for a tick that is already running.
+            // A tick already queued on the dispatcher sees the stopped timer and does nothing.
             lastCapturedImage?.Dispose();
         }
 
