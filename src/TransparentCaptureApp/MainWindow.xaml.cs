@@ -13,10 +13,8 @@ using System.Windows.Media;
 using System.Timers;
 using ZXing;
 using ZXing.Common;
-using Color = System.Drawing.Color;
 using Size = System.Drawing.Size;
 using Point = System.Windows.Point;
-using Console = System.Console;
 namespace TransparentCaptureApp
 {
     public partial class MainWindow : Window
