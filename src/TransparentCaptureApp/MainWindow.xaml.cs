@@ -89,7 +89,7 @@ namespace TransparentCaptureApp
         {
             // The frame is see-through, so this copy shows whatever lies behind the red border. A
             // width or height of 0 makes the Bitmap constructor throw.
-            using (Bitmap captured = CaptureTextBoxArea())
+            using (Bitmap captured = CaptureFrameArea())
             {
                 // 直前のキャプチャと異なるかどうか確認
                 if (IsImageDifferent(captured, lastCapturedImage))
@@ -147,7 +147,7 @@ namespace TransparentCaptureApp
             }
         }
 
-        public Bitmap CaptureTextBoxArea()
+        public Bitmap CaptureFrameArea()
         {
             // PointToScreen returns physical pixels, while ActualWidth and ActualHeight are in
             // device-independent units, so the size is scaled by the display's DPI to cover the
